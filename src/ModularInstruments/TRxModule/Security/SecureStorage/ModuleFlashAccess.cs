@@ -241,7 +241,7 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
         internal string CarrierBoardHeaderString { get; private set; }
         internal string RfBoardHeaderString { get; private set; }
 
-        internal ModuleUtility.ModuleHeaderAuthorizedAccess ModuleHeader { get; private set; }
+        internal Agilent.ModularInstruments.TRxModule.ModuleUtility.ModuleHeaderAuthorizedAccess ModuleHeader { get; private set; }
         internal HeaderInfo CarrierBoardHeader { get; private set; }
         internal HeaderInfo RfBoardHeader { get; private set; }
 

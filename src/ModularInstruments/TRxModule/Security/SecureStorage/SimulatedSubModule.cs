@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using Agilent.ModularInstruments.TRxModule.Module;
 using Agilent.ModularInstruments.TRxModule.ModuleUtility.ModuleFlashAccess;
 
 namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
