@@ -123,6 +123,30 @@ namespace TRxModule.Tests
         }
 
         [Fact]
+        public void SetLEDStatusSetsExactlyItsOwnColour()
+        {
+            Transceiver transceiver = Find("M9430A");
+            VisaSession session = new VisaSession();
+            session.Open(Slot(7), 5000, false, false);
+            Func<int> colour = () => session.In32((short)Agilent.ModularInstruments.Common.IO.AddressSpace.PxiBar0, 0x04) & 0x06000000;
+
+            transceiver.SetLEDStatus(1);
+            transceiver.SetLEDStatus(2);
+            Assert.Equal(0x04000000, colour());
+            transceiver.SetLEDStatus(1);
+            Assert.Equal(0x02000000, colour());
+            transceiver.SetLEDStatus(3);
+            Assert.Equal(0x06000000, colour());
+        }
+
+        [Fact]
+        public void AnEmptyVisaAddressIsRefused()
+        {
+            Exception e = Assert.Throws<Exception>(() => new ModuleFlashAccess(""));
+            Assert.Equal("Empty VISA Address", e.Message);
+        }
+
+        [Fact]
         public void DeviceManagementDisablesAndEnablesAModule()
         {
             List<Transceiver> list;

@@ -30,5 +30,17 @@ namespace TRxModule.Tests
             Assert.True(transceiver.ClearAllOptions());
             Assert.Equal("", transceiver.ReceiverModule.OptionSummary);
         }
+
+        [Fact]
+        public void OptionsWrittenAfterClearHaveNoEmptyName()
+        {
+            Transceiver transceiver = Simulate("M9420A")[0];
+            transceiver.ClearAllOptions();
+            transceiver.WriteOption("B85", 0);
+            Assert.Equal(new[] { "B85" }, transceiver.Options);
+            transceiver.ClearAllOptions();
+            transceiver.WriteOptions(new List<string> { "M02", "M05" }, 0);
+            Assert.Equal(new[] { "M02", "M05" }, transceiver.Options);
+        }
     }
 }

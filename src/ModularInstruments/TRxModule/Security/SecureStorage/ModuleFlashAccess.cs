@@ -79,7 +79,7 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
         /// </summary>
         internal ModuleFlashAccess(string tVISAAddress, bool readSlugBoardHeader = true)
         {
-            if (VISAAddress == "")
+            if (tVISAAddress == "")
             {
                 throw new Exception("Empty VISA Address");
             }
@@ -504,8 +504,7 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
 
         /// <summary>
         /// 0 off, 1 green, 2 red, 3 orange, 4 blink at LEDBlinkDuration; any other value leaves the
-        /// registers untouched and returns false. Colors are ORed into the existing bits, so going
-        /// from green to red without 0 in between gives orange.
+        /// registers untouched and returns false.
         /// </summary>
         internal bool SetLEDStatus(int status)
         {
@@ -519,11 +518,11 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
                         blinkRegValue &= ~LEDBlinkEnableBF;
                 break;
                 case 1:                            // green on
-                    regValue |= LEDGreenBF;
+                    regValue = (regValue & ~LEDRedBF) | LEDGreenBF;
                     blinkRegValue &= ~LEDBlinkEnableBF;
                 break;
                 case 2:                            // red on
-                     regValue |= LEDRedBF;
+                     regValue = (regValue & ~LEDGreenBF) | LEDRedBF;
                     blinkRegValue &= ~LEDBlinkEnableBF;
                break;
                 case 3:                            // orange on

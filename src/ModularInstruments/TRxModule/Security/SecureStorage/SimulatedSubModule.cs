@@ -62,7 +62,7 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
 
         public bool WriteOption(string option, uint authCode)
         {
-            mOptionString = mOptionString + "," + option;
+            mOptionString = mOptionString == "" ? option : mOptionString + "," + option;
             return true;
         }
 
@@ -77,7 +77,7 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
                     sb.Append(",");
                     sb.Append(options[i]);
                 }
-                mOptionString = mOptionString + "," + sb;
+                mOptionString = mOptionString == "" ? sb.ToString() : mOptionString + "," + sb;
                 return true;
             }
             catch
