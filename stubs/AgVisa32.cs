@@ -9,8 +9,8 @@ namespace Agilent.ModularInstruments.Common.IO
 {
     public static class AgVisa32
     {
-        public const int VI_SUCCESS = 0;
-        public const int VI_ERROR_RSRC_NFOUND = unchecked((int)0xBFFF0011);
+        private const int VI_SUCCESS = 0;
+        private const int VI_ERROR_RSRC_NFOUND = unchecked((int)0xBFFF0011);
 
         private static int sNextHandle = 1;
         private static readonly Dictionary<int, Queue<string>> sFindLists = new Dictionary<int, Queue<string>>();
