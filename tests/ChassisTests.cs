@@ -79,8 +79,8 @@ namespace TRxModule.Tests
 
             SubModule written = new SubModule(Slot(13));
             Assert.Equal("CN4321", written.AssetNumber);
-            Assert.Equal("B85,M02", written.OptionSummary);
-            Assert.Equal(new[] { "B85", "M02" }, written.TransceiverOptionList);
+            Assert.Equal("B40,B85,M02", written.OptionSummary);
+            Assert.Equal(new[] { "B40", "B85", "M02" }, written.TransceiverOptionList);
             Assert.Equal("MY00000013", written.TransceiverSerialNumber);
 
             Assert.True(written.WriteAssetNumber("CN9999"));
@@ -103,7 +103,10 @@ namespace TRxModule.Tests
         [Fact]
         public void ClearAllOptionsIsReadBackAfterAFreshScan()
         {
-            Assert.Equal(new[] { "B40" }, Find("M9430A").Options);
+            ModuleFlashAccess flash = new ModuleFlashAccess(Slot(10));
+            flash.ModuleHeader.AddOptionList("506,504");
+            flash.ModuleHeader.AuthorizedWrite();
+            Assert.Equal(new[] { "504", "506", "B40" }, Find("M9430A").Options);
             Assert.True(Find("M9430A").ClearAllOptions());
             Transceiver cleared = Find("M9430A");
             Assert.Empty(cleared.Options);

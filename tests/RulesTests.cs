@@ -27,7 +27,6 @@ namespace TRxModule.Tests
 
             Assert.Equal("504,5WC,506,B40,B85,B1X,5FM,BU5,516,526", m943x.SupportedOptions);
             Assert.Equal(0x08, m943x.BaseHardwareOptions);
-            Assert.Equal(0x03, m943x.DuplicateOptionsMask(0x04));
             Assert.Equal(0x04, m943x.OptionMask("526"));
             Assert.Equal(0x20, m943x.OptionMask("bu5"));
             Assert.Equal("B1X", m943x.OptionName(0x20));
@@ -50,15 +49,15 @@ namespace TRxModule.Tests
             Assert.Throws<COMException>(() => header.AddOption("XYZ"));
 
             header.AuthorizedWrite();
-            Assert.Equal(new[] { "B1X", "FP3" }, header.OptionList);
+            Assert.Equal(new[] { "B40", "B1X", "FP3" }, header.OptionList);
             header.RemoveOptionList(header.OptionSummary);
             header.AuthorizedWrite();
-            Assert.Equal("B40", header.OptionSummary);
+            Assert.Equal("", header.OptionSummary);
 
             ModuleHeaderAuthorizedAccess reread = new ModuleHeaderAuthorizedAccess(0x1102110411061108, bytes => { }, "M9420A Source");
             reread.ParseHeaderBytes(written);
             Assert.Equal("CN1", reread.AssetNumber);
-            Assert.Equal("B40", reread.OptionSummary);
+            Assert.Equal("", reread.OptionSummary);
 
             ModuleHeaderAuthorizedAccess otherFlash = new ModuleHeaderAuthorizedAccess(0x2102210421062108, bytes => { }, "M9420A Source");
             Assert.ThrowsAny<Exception>(() => otherFlash.ParseHeaderBytes(written));

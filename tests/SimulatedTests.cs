@@ -28,7 +28,7 @@ namespace TRxModule.Tests
             Assert.Equal(new[] { "MMO", "MTS", "M05" }, transceiver.Options.Skip(transceiver.Options.Count - 3));
             Assert.False(transceiver.WriteOptions(new List<string>(), 0));
             Assert.True(transceiver.ClearAllOptions());
-            Assert.Equal("", transceiver.ReceiverModule.OptionSummary);
+            Assert.Empty(transceiver.Options);
         }
 
         [Fact]

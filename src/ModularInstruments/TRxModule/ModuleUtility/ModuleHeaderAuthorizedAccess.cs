@@ -44,7 +44,7 @@ namespace Agilent.ModularInstruments.TRxModule.ModuleUtility
         internal string PendingAssetNumber { get; set; }
 
         /// <summary>
-        /// Comma delimited names of the stored options, leaving out those another stored option covers.
+        /// Comma delimited names of every stored option.
         /// </summary>
         internal string OptionSummary
         {
@@ -56,10 +56,9 @@ namespace Agilent.ModularInstruments.TRxModule.ModuleUtility
             get
             {
                 List<string> names = new List<string>();
-                long options = mHardwareOptions & ~mOptionDefines.DuplicateOptionsMask(mHardwareOptions);
                 for (int bit = 0; bit < 63; bit++)
                 {
-                    if ((options & (1L << bit)) != 0)
+                    if ((mHardwareOptions & (1L << bit)) != 0)
                     {
                         names.Add(mOptionDefines.OptionName(1L << bit));
                     }

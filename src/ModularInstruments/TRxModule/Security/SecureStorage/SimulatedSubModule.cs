@@ -40,7 +40,7 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
         public System.Collections.Generic.List<string> TransceiverOptionList {
             get
             {
-                var sarray = mOptionString.Split(',');
+                var sarray = mOptionString.Split(',', StringSplitOptions.RemoveEmptyEntries);
                 var vecstr = new  System.Collections.Generic.List<string>();
                 foreach (var str in sarray)
                 {
