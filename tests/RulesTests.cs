@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
+using System.Text;
 using Agilent.ModularInstruments.TRxModule.ModuleUtility;
 using Agilent.ModularInstruments.TRxModule.ModuleUtility.ModuleFlashAccess;
 using Agilent.ModularInstruments.TRxModule.Security.SecureStorage;
@@ -86,6 +87,8 @@ namespace TRxModule.Tests
             byte[] cipher = new byte[sealedText.Length - Encryption.ChecksumSize];
             Array.Copy(sealedText, cipher, cipher.Length);
             Assert.Equal("MY1234,CN1,12", Encryption.DecryptString(cipher, key));
+            byte[] plain = Encoding.ASCII.GetBytes("MY1234,CN1,12");
+            Assert.Equal(plain, Encryption.Decrypt(Encryption.Encrypt(plain, key), key));
 
             sealedText[sealedText.Length - 1] ^= 0x80;
             Assert.False(Encryption.VerifyChecksum(sealedText));

@@ -68,15 +68,19 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
         {
             ICryptoTransform decryptor = m_AesCrypto.CreateDecryptor(key, m_AesCrypto.IV);
             byte[] target = new byte[source.Length];
+            int length = 0, read;
             using (MemoryStream msDecrypt = new MemoryStream(source))
             {
                 using (CryptoStream csDecrypt = new CryptoStream(msDecrypt, decryptor, CryptoStreamMode.Read))
                 {
-                    csDecrypt.Read(target, 0, source.Length);
+                    while ((read = csDecrypt.Read(target, length, source.Length - length)) > 0)
+                    {
+                        length += read;
+                    }
                     csDecrypt.Close();
                 }
             }
-            Array.Resize(ref target, source.Length / 2);
+            Array.Resize(ref target, length);
             return target;
         }
 
