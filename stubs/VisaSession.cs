@@ -23,6 +23,11 @@ namespace Agilent.ModularInstruments.Common.IO
             get { return mModule.Slot; }
         }
 
+        public void Open(string resource, int timeout, bool simulated)
+        {
+            Open(resource, timeout, simulated, false);
+        }
+
         public void Open(string resource, int timeout, bool simulated, bool exclusive)
         {
             SimulatedModule module = Chassis.Find(resource);

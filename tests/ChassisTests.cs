@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Agilent.ModularInstruments.TRxModule.ModuleUtility.Device;
 using Agilent.ModularInstruments.TRxModule.Security.SecureStorage;
 using Agilent.Sa.SystemBase;
@@ -143,10 +144,11 @@ namespace TRxModule.Tests
         }
 
         [Fact]
-        public void AnEmptyVisaAddressIsRefused()
+        public void EmptyOrMissingVisaAddressesAreRefused()
         {
             Exception e = Assert.Throws<Exception>(() => new ModuleFlashAccess(""));
             Assert.Equal("Empty VISA Address", e.Message);
+            Assert.Throws<TargetInvocationException>(() => new VisaSession().Open(Slot(3), 5000, false));
         }
 
         [Fact]

@@ -41,24 +41,14 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
         }
 
         /// <summary>
-        /// Any failure is swallowed here, so callers cannot tell whether the session opened.
+        /// Both overloads let exceptions, wrapped by reflection, reach the caller.
         /// </summary>
         public void Open(string resource, int timeout, bool simulated)
         {
-            try
-            {
-                MethodInfo minfo = VisaSessionClass.GetMethod("Open", new Type[] { typeof(string), typeof(int), typeof(bool) });
-                minfo.Invoke(mVisaSession, new object[] { resource, timeout, simulated });
-            }
-            catch
-            {
-            }
+            MethodInfo minfo = VisaSessionClass.GetMethod("Open", new Type[] { typeof(string), typeof(int), typeof(bool) });
+            minfo.Invoke(mVisaSession, new object[] { resource, timeout, simulated });
         }
 
-        /// <summary>
-        /// Unlike the three-argument overload, this one lets exceptions, wrapped by reflection,
-        /// reach the caller.
-        /// </summary>
         public void Open(string resource, int timeout, bool simulated, bool exclusive)
         {
             MethodInfo minfo = VisaSessionClass.GetMethod("Open", new Type[] { typeof(string), typeof(int), typeof(bool), typeof(bool) });
