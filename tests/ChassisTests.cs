@@ -86,6 +86,14 @@ namespace TRxModule.Tests
 
             Assert.True(written.WriteAssetNumber("CN9999"));
             Assert.Equal("CN9999", new SubModule(Slot(13)).AssetNumber);
+
+            // The source's flash error bit in the error register.
+            VisaSession session = new VisaSession();
+            session.Open(Slot(13), 5000, false, false);
+            session.Out32((short)Agilent.ModularInstruments.Common.IO.AddressSpace.PxiBar0, 0x458, 0x800);
+            Exception error = Record.Exception(() => new SubModule(Slot(13)));
+            session.Out32((short)Agilent.ModularInstruments.Common.IO.AddressSpace.PxiBar0, 0x458, 0);
+            Assert.Equal("Flash Error", error?.Message);
         }
 
         [Fact]

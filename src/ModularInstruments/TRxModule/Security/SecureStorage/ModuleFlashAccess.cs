@@ -684,7 +684,8 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
 
   
         /// <summary>
-        /// Polls the busy and error bits of whichever flash mAccessingRFFlash selects.
+        /// Polls the busy and error bits of whichever flash mAccessingRFFlash selects; a set error
+        /// bit, before or after the wait, throws.
         /// </summary>
         private void PollingDelayLoop(int sleepDelay_mS, int maxDelay_mS, string exceptionString, DelayTime[] sleepArrayTimes)
         {
@@ -699,7 +700,8 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
         private void PollingDelayLoop(string busyName, PollStatusDelegate getBusy, PollStatusDelegate getError, int sleepDelay_mS, int maxDelay_mS, string exceptionString, DelayTime[] sleepArrayTimes)     
         {
 
-            getError();
+            if (getError() == 1)
+                throw new Exception("Flash Error");
             if (sleepDelay_mS == 0)                       // on the first time through, somtimes the fast running instructions make the first test of busy pass when it shouldnt
             {                                            // so do a test once, if really not busy, then just get out
                 if (getBusy() == 0)
@@ -763,7 +765,8 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
                 }
             } while (getBusy() == 1);
 
-            getError();
+            if (getError() == 1)
+                throw new Exception("Flash Error");
         }
 
         private delegate int PollStatusDelegate();
