@@ -138,36 +138,45 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
 
             // Bit positions differ between Source and Receiver boards. The test uses the session's
             // ModelName rather than Model, and any other name aborts construction.
-            if (ModelName.Contains("Source"))
+            try
             {
-                RfFpgaHardResetBF = 0x40000000;   
-                FlashErrorBF = 0x00000800;       //Source 
-                RFFlashPageSizeBF = 0x00000200;
-            }
-            else if (ModelName.Contains("Receiver"))
-            {
-                RfFpgaHardResetBF = 0x00000100;
-                FlashErrorBF = 0x00002000;       //Receiver 
-                RFFlashPageSizeBF = 0x02000000;
-            }
-            else
-            {
-                throw new Exception("Not a correct module");
-            }
-            #region module header
+                if (ModelName.Contains("Source"))
+                {
+                    RfFpgaHardResetBF = 0x40000000;   
+                    FlashErrorBF = 0x00000800;       //Source 
+                    RFFlashPageSizeBF = 0x00000200;
+                }
+                else if (ModelName.Contains("Receiver"))
+                {
+                    RfFpgaHardResetBF = 0x00000100;
+                    FlashErrorBF = 0x00002000;       //Receiver 
+                    RFFlashPageSizeBF = 0x02000000;
+                }
+                else
+                {
+                    throw new Exception("Not a correct module");
+                }
+                #region module header
 
-            // read the device ID just to validate the flash
-            UInt64 devUID;
-            // Runs while mAccessingRFFlash is still false, so the ID comes from the carrier flash.
-            // It must come before ModuleHeader is built, because that takes devUID.
-            UniqueFlashID(out devUID);
+                // read the device ID just to validate the flash
+                UInt64 devUID;
+                // Runs while mAccessingRFFlash is still false, so the ID comes from the carrier flash.
+                // It must come before ModuleHeader is built, because that takes devUID.
+                UniqueFlashID(out devUID);
 
-            ModuleHeader = new Agilent.ModularInstruments.TRxModule.ModuleUtility.ModuleHeaderAuthorizedAccess(devUID, WriteModuleHeader, ModelName);
+                ModuleHeader = new Agilent.ModularInstruments.TRxModule.ModuleUtility.ModuleHeaderAuthorizedAccess(devUID, WriteModuleHeader, ModelName);
             
-            // Needs ModuleHeader to exist, because the bytes read are handed to its
-            // ParseHeaderBytes.
-            ReadModuleHeader();
-            #endregion
+                // Needs ModuleHeader to exist, because the bytes read are handed to its
+                // ParseHeaderBytes.
+                ReadModuleHeader();
+                #endregion
+            }
+            catch
+            {
+                // The session was opened above, so it is released before the failure is passed on.
+                mSession.Dispose();
+                throw;
+            }
         }
 
         /// <summary>
