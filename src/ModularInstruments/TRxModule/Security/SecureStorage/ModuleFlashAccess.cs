@@ -545,6 +545,7 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
                     // written as 200,000,001 together with the enable. Durations above about 5.37
                     // s do not fit the shifted field.
                     int blinkValue = (int)(mLedBlinkDuration / LEDBLINK_INCREMENT);                      // how many clocks the signal is on
+                    blinkRegValue &= ~(int)LEDBlinkDurationBF;
                     blinkRegValue |= blinkValue << 1; 
                 break;
                 default:
@@ -901,7 +902,7 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
                 HeaderInfo header = new HeaderInfo();
                 int index= 0;
 
-                Int16 tempVal = (Int16)((headerBuf[1]) | (headerBuf[0] << 8));
+                UInt16 tempVal = (UInt16)((headerBuf[1]) | (headerBuf[0] << 8));
                 header.HardwareID = tempVal >> 5;                   
                 header.BoardRevision = tempVal & 0x1F;                
                 index= index + mBoardHeaderFieldSize[0];
