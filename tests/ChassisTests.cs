@@ -47,10 +47,10 @@ namespace TRxModule.Tests
             Assert.Equal(5, first.ReceiverModule.Slot);
             Assert.Equal("MY00000005", first.SerialNumber);
 
-            // The cached list comes back without the unpaired status.
+            // The cached list comes back with the unpaired status.
             List<Transceiver> cached;
-            Assert.Equal(0, ModuleUtility.GetSupportedModelList(out cached));
-            Assert.Same(list, cached);
+            Assert.Equal(-1, ModuleUtility.GetSupportedModelList(out cached));
+            Assert.Equal(list, cached);
 
             Assert.Equal(Slot(13), ModuleUtility.GetPXIAddress("M9421A"));
             Assert.Equal("", ModuleUtility.GetPXIAddress("M9999A"));

@@ -49,10 +49,16 @@ namespace Agilent.ModularInstruments.TRxModule.ModuleUtility.Device
              {
                  VisaSession session = new VisaSession ();
                  session.Open(address, 5000, false, false);                 
-                 moduleName = session.ModelName;
-                 busNumber = session.GetSessionAttribute(1073676805);
-                 session.Close();
-                 session.Dispose();
+                 try
+                 {
+                     moduleName = session.ModelName;
+                     busNumber = session.GetSessionAttribute(1073676805);
+                 }
+                 finally
+                 {
+                     session.Close();
+                     session.Dispose();
+                 }
              }
              catch
              {

@@ -18,8 +18,8 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
         private const int SRC_REC_SLOTOFFSET = 3;
         internal static List<string> SupportedModule = new List<string>() { @"M9430A", @"M9420A", @"M9421A" };
         /// <summary>
-        /// At most four simulated transceivers exist; more model numbers than this overflow the
-        /// index in CreateSimulatedTransceivers.
+        /// At most four simulated transceivers exist; model numbers past the fourth are not
+        /// simulated.
         /// </summary>
         private static short[] simulateSlots = new short[] { 2, 6, 11, 15 };
         /// <summary>
@@ -41,6 +41,7 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
         }
 
         private static bool mGotTransceiverList = false;
+        private static int mTransceiverListStatus = 0;
         private static List<Transceiver> TransceiverList = new List<Transceiver>();
         private static bool mSimulated = false;
         private static List<string> m_SimulateModelNumbers = SupportedModule;
@@ -85,8 +86,8 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
             if (SimulateModelNumbers == null || SimulateModelNumbers.Count == 0)
                 return;
             
-            SimulatedTransceivers = new Transceiver[SimulateModelNumbers.Count];
-            for (int i = 0; i < SimulateModelNumbers.Count; i++)
+            SimulatedTransceivers = new Transceiver[Math.Min(SimulateModelNumbers.Count, simulateSlots.Length)];
+            for (int i = 0; i < SimulatedTransceivers.Length; i++)
             {
                 Transceiver trans = new Transceiver();
                 trans.SourceModule = new SimulatedSubModule()
@@ -143,14 +144,13 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
                 {
                     CreateSimulatedTransceivers();
                 }
-                // The simulated list is rebuilt on every call, and the shared static list is
-                // returned to the caller.
+                // The simulated list is rebuilt on every call; the caller gets a copy of it.
                 TransceiverList.Clear();
-                for (int i = 0; i < SimulatedTransceivers.Length; i++)
+                for (int i = 0; SimulatedTransceivers != null && i < SimulatedTransceivers.Length; i++)
                 {
                     TransceiverList.Add(SimulatedTransceivers[i]);
                 }
-                transceiverList = TransceiverList;
+                transceiverList = new List<Transceiver>(TransceiverList);
                 return status;
             }
 
@@ -165,8 +165,8 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
             // Cached results are returned without checking whether the hardware changed.
             if (mGotTransceiverList)
             {
-                transceiverList = TransceiverList;
-                return status;
+                transceiverList = new List<Transceiver>(TransceiverList);
+                return mTransceiverListStatus;
             }
 
             List<Transceiver> unpairedTransceiver = new List<Transceiver>();          
@@ -222,8 +222,8 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
                 }
             }
 
-            // Marked as cached even when some modules stay unpaired, so the -1 status is reported
-            // only on this first pass.
+            // Marked as cached even when some modules stay unpaired; the cached list keeps the -1
+            // status.
             mGotTransceiverList = true;
             foreach (Transceiver pairTrans in unpairedTransceiver)
             {
@@ -236,7 +236,8 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
                     TransceiverList.Add(pairTrans);
                 }
             }
-            transceiverList = TransceiverList;
+            transceiverList = new List<Transceiver>(TransceiverList);
+            mTransceiverListStatus = status;
             return status;
         }
 
@@ -299,8 +300,15 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
                 // Devices that fail to open or name themselves are skipped silently, and a
                 // duplicate address also lands in this catch.
                 session.Open(address, 5000, false, false);
-                string name = session.ModelName;
-                session.Close();
+                string name;
+                try
+                {
+                    name = session.ModelName;
+                }
+                finally
+                {
+                    session.Close();
+                }
                 mPXIDevices.Add(address, name);
             }
             catch (Exception)
