@@ -21,9 +21,9 @@ namespace TRxModule.Tests
         [Fact]
         public void OptionDefinitionsFollowTheModel()
         {
-            Assert.IsType<M9420AOptionDefs>(OptionFactory.CreatOptionDefinesByModuleName("M9420A Receiver"));
-            Assert.IsType<M9421AOptionDefs>(OptionFactory.CreatOptionDefinesByModuleName("M9421A Source"));
-            IOptionDefines m943x = OptionFactory.CreatOptionDefinesByModuleName("M9430A Source");
+            Assert.IsType<M9420AOptionDefs>(OptionFactory.CreateOptionDefinesByModuleName("M9420A Receiver"));
+            Assert.IsType<M9421AOptionDefs>(OptionFactory.CreateOptionDefinesByModuleName("M9421A Source"));
+            IOptionDefines m943x = OptionFactory.CreateOptionDefinesByModuleName("M9430A Source");
             Assert.IsType<M943xOptionDefs>(m943x);
 
             Assert.Equal("504,5WC,506,B40,B85,B1X,5FM,BU5,516,526", m943x.SupportedOptions);

@@ -31,7 +31,7 @@ namespace Agilent.ModularInstruments.TRxModule.ModuleUtility
         {
             mKey = SHA256.HashData(BitConverter.GetBytes(flashUniqueID));
             mWriteHeader = writeHeader;
-            mOptionDefines = OptionFactory.CreatOptionDefinesByModuleName(modelName);
+            mOptionDefines = OptionFactory.CreateOptionDefinesByModuleName(modelName);
         }
 
         internal string SerialNumber { get; private set; }

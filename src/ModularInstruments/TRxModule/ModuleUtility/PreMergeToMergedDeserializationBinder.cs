@@ -14,7 +14,7 @@ using System.Reflection;
             public override Type BindToType(string assemblyName, string typeName)
             {
                 Type lReturn = null;
-                Assembly ass = System.Reflection.Assembly.GetExecutingAssembly();
+                Assembly assembly = System.Reflection.Assembly.GetExecutingAssembly();
                 string className = "PersistedValues";
                 // 
                 // New type of instance found
@@ -24,7 +24,7 @@ using System.Reflection;
                     // 
                     // Create the new assembly qualified name and return the new type
                     //
-                    foreach (Type t in ass.GetTypes())
+                    foreach (Type t in assembly.GetTypes())
                     {
                         if (t.FullName.Contains(className))
                         {

@@ -13,7 +13,7 @@ namespace Agilent.ModularInstruments.TRxModule.ModuleUtility.ModuleFlashAccess
     {
         protected class Option
         {
-            internal string OptioName;
+            internal string OptionName;
             internal long Mask;
             internal string DisplayName;
             internal string[] CoveredOptions;
@@ -38,9 +38,9 @@ namespace Agilent.ModularInstruments.TRxModule.ModuleUtility.ModuleFlashAccess
             get
             {
                 StringBuilder sb = new StringBuilder();
-                foreach (string optioName in OptionDefs.Keys)
+                foreach (string optionName in OptionDefs.Keys)
                 {
-                    sb.Append(optioName);
+                    sb.Append(optionName);
                     sb.Append(",");
                 }
 
@@ -92,7 +92,7 @@ namespace Agilent.ModularInstruments.TRxModule.ModuleUtility.ModuleFlashAccess
             {
                 // Case-insensitive invariant-culture match; a null name throws
                 // NullReferenceException.
-                if (name.Equals(option.OptioName, StringComparison.InvariantCultureIgnoreCase))
+                if (name.Equals(option.OptionName, StringComparison.InvariantCultureIgnoreCase))
                 {
                     return option.Mask;
                 }

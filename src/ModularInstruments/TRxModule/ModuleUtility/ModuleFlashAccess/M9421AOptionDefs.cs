@@ -22,25 +22,25 @@ namespace Agilent.ModularInstruments.TRxModule.ModuleUtility.ModuleFlashAccess
 
         private Option[] mOptionDefs = new Option[]
         {
-            new Option(){ OptioName = "504", Mask = OPTION_504_MASK, DisplayName = "504", CoveredOptions = null },
-            new Option(){ OptioName = "506", Mask = OPTION_506_MASK, DisplayName = "506", CoveredOptions = new string [] { "504"} },
-            new Option(){ OptioName = "B40", Mask = OPTION_B40_MASK, DisplayName = "B40", CoveredOptions = null },
-            new Option(){ OptioName = "B85", Mask = OPTION_B85_MASK, DisplayName = "B85", CoveredOptions = new string [] { "B40"} },
-            new Option(){ OptioName = "B1X", Mask = OPTION_B1X_MASK, DisplayName = "B1X", CoveredOptions = new string [] { "B40", "B85"} },
-            new Option(){ OptioName = "PS1", Mask = OPTION_PS1_MASK, DisplayName = "PS1", CoveredOptions = null },
-            new Option(){ OptioName = "M02", Mask = OPTION_M02_MASK, DisplayName = "M02", CoveredOptions = null },
-            new Option(){ OptioName = "M05", Mask = OPTION_M05_MASK, DisplayName = "M05", CoveredOptions = new string [] { "M02"} },
-            new Option(){ OptioName = "1EA", Mask = OPTION_1EA_MASK, DisplayName = "1EA", CoveredOptions = null },
-            new Option(){ OptioName = "HDX", Mask = OPTION_HDX_MASK, DisplayName = "HDX", CoveredOptions = null },
-            new Option(){ OptioName = "MMO", Mask = OPTION_MMO_MASK, DisplayName = "MMO", CoveredOptions = null },
-            new Option(){ OptioName = "MTS", Mask = OPTION_MTS_MASK, DisplayName = "MTS", CoveredOptions = null },
-            new Option(){ OptioName = "BU5", Mask = OPTION_B1X_MASK, DisplayName = "B1X", CoveredOptions = null }
+            new Option(){ OptionName = "504", Mask = OPTION_504_MASK, DisplayName = "504", CoveredOptions = null },
+            new Option(){ OptionName = "506", Mask = OPTION_506_MASK, DisplayName = "506", CoveredOptions = new string [] { "504"} },
+            new Option(){ OptionName = "B40", Mask = OPTION_B40_MASK, DisplayName = "B40", CoveredOptions = null },
+            new Option(){ OptionName = "B85", Mask = OPTION_B85_MASK, DisplayName = "B85", CoveredOptions = new string [] { "B40"} },
+            new Option(){ OptionName = "B1X", Mask = OPTION_B1X_MASK, DisplayName = "B1X", CoveredOptions = new string [] { "B40", "B85"} },
+            new Option(){ OptionName = "PS1", Mask = OPTION_PS1_MASK, DisplayName = "PS1", CoveredOptions = null },
+            new Option(){ OptionName = "M02", Mask = OPTION_M02_MASK, DisplayName = "M02", CoveredOptions = null },
+            new Option(){ OptionName = "M05", Mask = OPTION_M05_MASK, DisplayName = "M05", CoveredOptions = new string [] { "M02"} },
+            new Option(){ OptionName = "1EA", Mask = OPTION_1EA_MASK, DisplayName = "1EA", CoveredOptions = null },
+            new Option(){ OptionName = "HDX", Mask = OPTION_HDX_MASK, DisplayName = "HDX", CoveredOptions = null },
+            new Option(){ OptionName = "MMO", Mask = OPTION_MMO_MASK, DisplayName = "MMO", CoveredOptions = null },
+            new Option(){ OptionName = "MTS", Mask = OPTION_MTS_MASK, DisplayName = "MTS", CoveredOptions = null },
+            new Option(){ OptionName = "BU5", Mask = OPTION_B1X_MASK, DisplayName = "B1X", CoveredOptions = null }
         };
 
         internal M9421AOptionDefs()
         {
             foreach (Option option in mOptionDefs)
-                OptionDefs.Add(option.OptioName, option);
+                OptionDefs.Add(option.OptionName, option);
 
             BaseOptions.Add(OptionDefs["B40"]);
         }

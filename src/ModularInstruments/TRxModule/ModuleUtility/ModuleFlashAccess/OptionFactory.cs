@@ -10,7 +10,7 @@ namespace Agilent.ModularInstruments.TRxModule.ModuleUtility.ModuleFlashAccess
         /// Matches by substring, testing M9420A first. Any other name, including empty, gets the
         /// M943x definitions, and a null name throws.
         /// </summary>
-        internal static IOptionDefines CreatOptionDefinesByModuleName(string moduleName)
+        internal static IOptionDefines CreateOptionDefinesByModuleName(string moduleName)
         {
             IOptionDefines ret = null;
             if (moduleName.Contains("M9420A"))

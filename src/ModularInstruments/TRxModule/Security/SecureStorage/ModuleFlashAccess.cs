@@ -400,14 +400,14 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
                 }
                 byte[] readBinary = ReadFlashBuffer((uint)RfBoardHeaderOffset, (uint)HEADER_SIZE);
                 string boardString = "";
-                RfBoardHeader = ParseBaordHeader(readBinary, out boardString);
+                RfBoardHeader = ParseBoardHeader(readBinary, out boardString);
                 RfBoardHeaderString = boardString;
             }
             else
             {
                 byte[] readBinary = ReadFlashBuffer((uint)BoardHeaderOffset, (uint)HEADER_SIZE);
                 string boardString = "";
-                CarrierBoardHeader = ParseBaordHeader(readBinary, out boardString);
+                CarrierBoardHeader = ParseBoardHeader(readBinary, out boardString);
                 CarrierBoardHeaderString = boardString;
             }
         }
@@ -422,7 +422,7 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
 
 
         /// <summary>
-        /// boardHeader holds nine comma-separated fields in the order ParseBaordHeader produces.
+        /// boardHeader holds nine comma-separated fields in the order ParseBoardHeader produces.
         /// Fewer fields throw IndexOutOfRangeException, and a comma inside a field shifts the rest.
         /// WriteFlash erases the unit holding the address before writing.
         /// </summary>
@@ -433,12 +433,12 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
             string[] strHeader = boardHeader.Split(',');
             ArrayList headerBytes = new ArrayList();
 
-            UInt16 hardwarerId = Convert.ToUInt16(strHeader[0]);
+            UInt16 hardwareId = Convert.ToUInt16(strHeader[0]);
             // Stored as the big-endian word hardwareId << 5 | revision; ID 100 with revision 3
             // gives bytes 0x0C, 0x83. Only 11 bits of the ID and 5 bits of the revision are kept.
-            byte data = (byte)(hardwarerId >> 3);
+            byte data = (byte)(hardwareId >> 3);
             headerBytes.Add(data);
-            data = (byte)((Convert.ToByte(strHeader[1]) & 0x1F) | (hardwarerId & 0x0007) << 5);
+            data = (byte)((Convert.ToByte(strHeader[1]) & 0x1F) | (hardwareId & 0x0007) << 5);
             headerBytes.Add(data);
 
             // Text fields 2-6 are ASCII, truncated or zero-padded to their width. A character
@@ -897,7 +897,7 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
             /// two fields are read little-endian, and headerBuf must hold at least 62 bytes.
             /// headerString lists fields in WriteBoardHeader's input order.
             /// </summary>
-            private HeaderInfo ParseBaordHeader(byte[] headerBuf, out string headerString)
+            private HeaderInfo ParseBoardHeader(byte[] headerBuf, out string headerString)
             {
                 HeaderInfo header = new HeaderInfo();
                 int index= 0;

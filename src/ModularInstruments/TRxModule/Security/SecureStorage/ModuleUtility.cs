@@ -264,32 +264,32 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
         #region private methods
         private static void FindPXIDevices()
         {
-            int resourceManager2;
+            int resourceManager;
             int findHandle, numFound;
-            StringBuilder desciption = new StringBuilder(2048);
+            StringBuilder description = new StringBuilder(2048);
 
-            AgVisa32.viOpenDefaultRM(out resourceManager2);
+            AgVisa32.viOpenDefaultRM(out resourceManager);
             // numFound is the total count; the first match is already in the description, and the
             // rest come from viFindNext.
-            AgVisa32.viFindRsrc(resourceManager2, "PXI?*INSTR", out findHandle, out numFound, desciption);
+            AgVisa32.viFindRsrc(resourceManager, "PXI?*INSTR", out findHandle, out numFound, description);
 
             if (numFound == 0)
             {
                 AgVisa32.viClose(findHandle);
-                AgVisa32.viClose(resourceManager2);
+                AgVisa32.viClose(resourceManager);
                 return;
             }
 
-            AddPXIDevice(desciption.ToString());
+            AddPXIDevice(description.ToString());
 
             for (int i = 1; i < numFound; i++)
             {
-                AgVisa32.viFindNext(findHandle, desciption);
-                AddPXIDevice(desciption.ToString());
+                AgVisa32.viFindNext(findHandle, description);
+                AddPXIDevice(description.ToString());
             }
 
             AgVisa32.viClose(findHandle);
-            AgVisa32.viClose(resourceManager2);
+            AgVisa32.viClose(resourceManager);
         }
 
         private static void AddPXIDevice(string address)

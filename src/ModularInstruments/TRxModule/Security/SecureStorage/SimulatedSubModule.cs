@@ -19,7 +19,7 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
 
         public SimulatedSubModule()
         {
-            var optDefines = OptionFactory.CreatOptionDefinesByModuleName("M9420A");
+            var optDefines = OptionFactory.CreateOptionDefinesByModuleName("M9420A");
             mOptionString = optDefines.SupportedOptions;
         }
 
