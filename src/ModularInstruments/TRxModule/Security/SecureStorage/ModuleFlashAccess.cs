@@ -385,14 +385,14 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
         }
 
         /// <summary>
-        /// writeRfBoard selects the RF flash, starting the RF FPGA first, or else the carrier board
+        /// readRfBoard selects the RF flash, starting the RF FPGA first, or else the carrier board
         /// header. Only HEADER_SIZE bytes are read.
         /// </summary>
-        internal void ReadBoardHeader(bool writeRfBoard = false)
+        internal void ReadBoardHeader(bool readRfBoard = false)
         {
-            mAccessingRFFlash = writeRfBoard;   
+            mAccessingRFFlash = readRfBoard;   
   
-            if (writeRfBoard)
+            if (readRfBoard)
             {
                 if (!mRfFPGAStarted)
                 {
@@ -958,36 +958,36 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
             int savedFlashLen = RegRead(FlashLenRegAddr);
 
             // The first 8 bytes hold the length word and the first data word.
-            byte[] getHardwareRevision = ReadFlashBuffer(startingAddr, 8);
-            UInt32 tempBytes = BitConverter.ToUInt32(getHardwareRevision, 0);
-            if((tempBytes == 0)||(tempBytes > numberOfBytes - 4))
+            byte[] firstBytes = ReadFlashBuffer(startingAddr, 8);
+            UInt32 bytesToRead = BitConverter.ToUInt32(firstBytes, 0);
+            if((bytesToRead == 0)||(bytesToRead > numberOfBytes - 4))
             {
                 WriteFlashLenReg(savedFlashLen);
                 return new byte[0];
             }
-            byte[] getFile = new byte[tempBytes];
-            Array.Copy(getHardwareRevision, 4,getFile, 0, 4);
+            byte[] file = new byte[bytesToRead];
+            Array.Copy(firstBytes, 4,file, 0, 4);
 
-            if (tempBytes > 4)
+            if (bytesToRead > 4)
             {
                 uint startNum = 0;
                 // The rest is read in 1024-byte pieces at startingAddr + 4 + startNum; a 2500-byte
                 // file takes pieces of 1024, 1024 and 452.
-                while (tempBytes > (uint)BUFF_SIZE_bytes)                          //1k blocks please
+                while (bytesToRead > (uint)BUFF_SIZE_bytes)                          //1k blocks please
                 {
-                    byte[] temp8 = ReadFlashBuffer(startingAddr + 4 + startNum, (uint)BUFF_SIZE_bytes);
-                    Array.Copy(temp8, 0, getFile, (long)startNum, (long)temp8.Length);
+                    byte[] piece = ReadFlashBuffer(startingAddr + 4 + startNum, (uint)BUFF_SIZE_bytes);
+                    Array.Copy(piece, 0, file, (long)startNum, (long)piece.Length);
                     startNum = startNum + (uint)BUFF_SIZE_bytes;  
-                    tempBytes = tempBytes - (uint)BUFF_SIZE_bytes;
+                    bytesToRead = bytesToRead - (uint)BUFF_SIZE_bytes;
                 }
-                if (tempBytes > 0)            // do the remainder that didnt divide out nicely by 1024
+                if (bytesToRead > 0)            // do the remainder that didnt divide out nicely by 1024
                 {
-                    byte[] temp8 = ReadFlashBuffer(startingAddr + 4 + startNum, tempBytes);
-                    Array.Copy(temp8, 0, getFile, (long)startNum, (long)temp8.Length);
+                    byte[] piece = ReadFlashBuffer(startingAddr + 4 + startNum, bytesToRead);
+                    Array.Copy(piece, 0, file, (long)startNum, (long)piece.Length);
                 }
             }
 
-            return (getFile); 
+            return (file); 
         }
 
         /// <summary>
@@ -1015,23 +1015,18 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
         {
             // multiple ID codes are in the device itself
 
-            int[] ints = new int[4];                  //device 0 - 3
+            int[] idWords = new int[4];                  //device 0 - 3
 
             int offset = 0x102;
             for (int i = 0; i < 4; i++)
             {
-                 ReadDeviceIDInfo(offset, out ints[i]);
+                 ReadDeviceIDInfo(offset, out idWords[i]);
                 offset = offset + 2;
             }
-            UInt64 calcID;
-            UInt64 mask32 = (UInt64)ints[0] << 48;
-            UInt64 maskTemp = (UInt64)ints[1] << 32;
-            mask32 |= maskTemp;
-            mask32 |= (UInt64)ints[2] << 16;
-            mask32 |= (UInt64)ints[3];
-            calcID = mask32;
-
-            id = calcID;
+            id = (UInt64)idWords[0] << 48;
+            id |= (UInt64)idWords[1] << 32;
+            id |= (UInt64)idWords[2] << 16;
+            id |= (UInt64)idWords[3];
         }
 
         #endregion

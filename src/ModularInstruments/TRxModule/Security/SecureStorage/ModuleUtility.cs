@@ -246,13 +246,13 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
             Transceiver transceiver = new Transceiver();
             try
             {
-                string address1 = string.Format("PXI0::CHASSIS{0}::SLOT{1}::FUNC0::INSTR", chassisNum, slotNum);
+                string sourceAddress = string.Format("PXI0::CHASSIS{0}::SLOT{1}::FUNC0::INSTR", chassisNum, slotNum);
                 // Addresses assume bus 0 and function 0; on failure the transceiver is returned
                 // with one or both modules null.
-                string address2 = string.Format("PXI0::CHASSIS{0}::SLOT{1}::FUNC0::INSTR", chassisNum, slotNum + SRC_REC_SLOTOFFSET);
+                string receiverAddress = string.Format("PXI0::CHASSIS{0}::SLOT{1}::FUNC0::INSTR", chassisNum, slotNum + SRC_REC_SLOTOFFSET);
 
-                transceiver.SourceModule = new SubModule(address1);
-                transceiver.ReceiverModule = new SubModule(address2);
+                transceiver.SourceModule = new SubModule(sourceAddress);
+                transceiver.ReceiverModule = new SubModule(receiverAddress);
             }
             catch
             {

@@ -40,13 +40,13 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
         public System.Collections.Generic.List<string> TransceiverOptionList {
             get
             {
-                var sarray = mOptionString.Split(',', StringSplitOptions.RemoveEmptyEntries);
-                var vecstr = new  System.Collections.Generic.List<string>();
-                foreach (var str in sarray)
+                var names = mOptionString.Split(',', StringSplitOptions.RemoveEmptyEntries);
+                var options = new  System.Collections.Generic.List<string>();
+                foreach (var name in names)
                 {
-                    vecstr.Add(str);
+                    options.Add(name);
                 }
-                return vecstr; 
+                return options; 
             }
         }
 

@@ -11,7 +11,7 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
     internal class VisaSession
     {
         private Assembly mCommonIO;
-        private Type VisaSessionClass;
+        private Type mVisaSessionType;
         private object mVisaSession;
 
         public VisaSession()
@@ -21,23 +21,23 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
             string strCommonIO = Path.Combine(strDirectory, strCommonIOModule);
             mCommonIO = System.Reflection.Assembly.LoadFrom(strCommonIO);
             // GetType returns null if the type name is not found, and CreateInstance then throws.
-            VisaSessionClass = mCommonIO.GetType(@"Agilent.ModularInstruments.Common.IO.VisaSession");
-            mVisaSession = Activator.CreateInstance(VisaSessionClass);
+            mVisaSessionType = mCommonIO.GetType(@"Agilent.ModularInstruments.Common.IO.VisaSession");
+            mVisaSession = Activator.CreateInstance(mVisaSessionType);
         }
 
         public short ModelCode
         {
-            get { return (short)VisaSessionClass.GetProperty("ModelCode").GetValue(mVisaSession, null); }
+            get { return (short)mVisaSessionType.GetProperty("ModelCode").GetValue(mVisaSession, null); }
         }
 
         public string ModelName
         {
-            get { return (string)VisaSessionClass.GetProperty("ModelName").GetValue(mVisaSession, null); }
+            get { return (string)mVisaSessionType.GetProperty("ModelName").GetValue(mVisaSession, null); }
         }
 
         public short SlotNumber
         {
-            get { return (short)VisaSessionClass.GetProperty("SlotNumber").GetValue(mVisaSession, null); }
+            get { return (short)mVisaSessionType.GetProperty("SlotNumber").GetValue(mVisaSession, null); }
         }
 
         /// <summary>
@@ -45,19 +45,19 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
         /// </summary>
         public void Open(string resource, int timeout, bool simulated)
         {
-            MethodInfo minfo = VisaSessionClass.GetMethod("Open", new Type[] { typeof(string), typeof(int), typeof(bool) });
+            MethodInfo minfo = mVisaSessionType.GetMethod("Open", new Type[] { typeof(string), typeof(int), typeof(bool) });
             minfo.Invoke(mVisaSession, new object[] { resource, timeout, simulated });
         }
 
         public void Open(string resource, int timeout, bool simulated, bool exclusive)
         {
-            MethodInfo minfo = VisaSessionClass.GetMethod("Open", new Type[] { typeof(string), typeof(int), typeof(bool), typeof(bool) });
+            MethodInfo minfo = mVisaSessionType.GetMethod("Open", new Type[] { typeof(string), typeof(int), typeof(bool), typeof(bool) });
             minfo.Invoke(mVisaSession, new object[] { resource, timeout, simulated, exclusive });
         }
 
         public int GetSessionAttribute(int attribute)
         {
-            MethodInfo minfo = VisaSessionClass.GetMethod("GetSessionAttribute", new Type[] { typeof(int) });
+            MethodInfo minfo = mVisaSessionType.GetMethod("GetSessionAttribute", new Type[] { typeof(int) });
             return (int)minfo.Invoke(mVisaSession, new object[] { attribute });
         }
 
@@ -65,13 +65,13 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
         {
             // GetMethod by name alone throws AmbiguousMatchException if the target type overloads
             // Close.
-            MethodInfo minfo = VisaSessionClass.GetMethod("Close");
+            MethodInfo minfo = mVisaSessionType.GetMethod("Close");
             minfo.Invoke(mVisaSession, null);
         }
 
         public void Dispose()
         {
-            MethodInfo minfo = VisaSessionClass.GetMethod("Dispose");
+            MethodInfo minfo = mVisaSessionType.GetMethod("Dispose");
             minfo.Invoke(mVisaSession, null);
         }
 
@@ -80,38 +80,38 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
         {
             // The method is resolved on every call; the exact parameter types must match, so a
             // short BAR and a long offset are required.
-            MethodInfo minfo = VisaSessionClass.GetMethod("MoveIn32", new Type[] { typeof(short), typeof(long), typeof(int) });
+            MethodInfo minfo = mVisaSessionType.GetMethod("MoveIn32", new Type[] { typeof(short), typeof(long), typeof(int) });
             return (int[])minfo.Invoke(mVisaSession, new object[] { bar, barOffset, numToRead });
         }
 
         public void MoveOut32(short bar, long barOffset, int length, int[] dataArray)
         {
-            MethodInfo minfo = VisaSessionClass.GetMethod("MoveOut32", new Type[] { typeof(short), typeof(long), typeof(int), typeof(int[]) });
+            MethodInfo minfo = mVisaSessionType.GetMethod("MoveOut32", new Type[] { typeof(short), typeof(long), typeof(int), typeof(int[]) });
             minfo.Invoke(mVisaSession, new object[] { bar, barOffset, length, dataArray });
         }
 
         // In32() and Out32() write or read a 32-bit integer
         public int In32(short BAR, int offset)
         {
-            MethodInfo minfo = VisaSessionClass.GetMethod("In32", new Type[] { typeof(short), typeof(int) });
+            MethodInfo minfo = mVisaSessionType.GetMethod("In32", new Type[] { typeof(short), typeof(int) });
             return (int)minfo.Invoke(mVisaSession, new object[] { BAR, offset });
         }
 
         public int In32(short bar, long barOffset)
         {
-            MethodInfo minfo = VisaSessionClass.GetMethod("In32", new Type[] { typeof(short), typeof(long) });
+            MethodInfo minfo = mVisaSessionType.GetMethod("In32", new Type[] { typeof(short), typeof(long) });
             return (int)minfo.Invoke(mVisaSession, new object[] { bar, barOffset });
         }
 
         public void Out32(short BAR, int offset, int value)
         {
-            MethodInfo minfo = VisaSessionClass.GetMethod("Out32", new Type[] { typeof(short), typeof(int), typeof(int) });
+            MethodInfo minfo = mVisaSessionType.GetMethod("Out32", new Type[] { typeof(short), typeof(int), typeof(int) });
             minfo.Invoke(mVisaSession, new object[] { BAR, offset, value });
         }
 
         public void Out32(short bar, long barOffset, int writeValue)
         {
-            MethodInfo minfo = VisaSessionClass.GetMethod("Out32", new Type[] { typeof(short), typeof(long), typeof(int) });
+            MethodInfo minfo = mVisaSessionType.GetMethod("Out32", new Type[] { typeof(short), typeof(long), typeof(int) });
             minfo.Invoke(mVisaSession, new object[] { bar, barOffset, writeValue });
         }
 
