@@ -48,7 +48,7 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
         public static byte[] Encrypt(byte[] source, byte[] key)
         {
             ICryptoTransform encryptor = m_AesCrypto.CreateEncryptor(key, m_AesCrypto.IV);
-            byte[] target = new byte[source.Length];
+            byte[] target;
             using (MemoryStream msEncrypt = new MemoryStream())
             {
                 using (CryptoStream csEncrypt = new CryptoStream(msEncrypt, encryptor, CryptoStreamMode.Write))

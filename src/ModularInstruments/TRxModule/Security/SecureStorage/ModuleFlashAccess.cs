@@ -464,7 +464,6 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
             // on x86). Values outside 0-65535 throw.
             for (int i = 7; i < 9; i++)
             {
-                header = new byte[mBoardHeaderFieldSize[i - 1]];
                 header = BitConverter.GetBytes(Convert.ToUInt16(strHeader[i]));
                 for (int j = 0; j < header.Length; j++)
                 {
@@ -908,13 +907,13 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
                 index= index + mBoardHeaderFieldSize[0];
                 header.PartNumber = Encoding.ASCII.GetString(headerBuf, index, mBoardHeaderFieldSize[1]).Replace('\0'.ToString(), "");
                 index= index + mBoardHeaderFieldSize[1];
-                header.SerialNumber = Encoding.ASCII.GetString(headerBuf, index,mBoardHeaderFieldSize[2]).Replace('\0'.ToString(), "");;
+                header.SerialNumber = Encoding.ASCII.GetString(headerBuf, index,mBoardHeaderFieldSize[2]).Replace('\0'.ToString(), "");
                 index= index + mBoardHeaderFieldSize[2];
-                header.HWRevision = Encoding.ASCII.GetString(headerBuf, index, mBoardHeaderFieldSize[3]).Replace('\0'.ToString(), "");;
+                header.HWRevision = Encoding.ASCII.GetString(headerBuf, index, mBoardHeaderFieldSize[3]).Replace('\0'.ToString(), "");
                 index= index + mBoardHeaderFieldSize[3];
-                header.OFRevision = Encoding.ASCII.GetString(headerBuf, index,mBoardHeaderFieldSize[4]).Replace('\0'.ToString(), "");; ;
+                header.OFRevision = Encoding.ASCII.GetString(headerBuf, index,mBoardHeaderFieldSize[4]).Replace('\0'.ToString(), "");
                 index= index + mBoardHeaderFieldSize[4];
-                header.Name = Encoding.ASCII.GetString(headerBuf, index, mBoardHeaderFieldSize[5]).Replace('\0'.ToString(), "");;
+                header.Name = Encoding.ASCII.GetString(headerBuf, index, mBoardHeaderFieldSize[5]).Replace('\0'.ToString(), "");
                 index= index + mBoardHeaderFieldSize[5];
                 header.OptionFlags = BitConverter.ToInt16(headerBuf, index);
                 index = index + mBoardHeaderFieldSize[6];
@@ -976,14 +975,14 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
                 while (bytesToRead > (uint)BUFF_SIZE_bytes)                          //1k blocks please
                 {
                     byte[] piece = ReadFlashBuffer(startingAddr + 4 + startNum, (uint)BUFF_SIZE_bytes);
-                    Array.Copy(piece, 0, file, (long)startNum, (long)piece.Length);
+                    Array.Copy(piece, 0, file, startNum, piece.Length);
                     startNum = startNum + (uint)BUFF_SIZE_bytes;  
                     bytesToRead = bytesToRead - (uint)BUFF_SIZE_bytes;
                 }
                 if (bytesToRead > 0)            // do the remainder that didnt divide out nicely by 1024
                 {
                     byte[] piece = ReadFlashBuffer(startingAddr + 4 + startNum, bytesToRead);
-                    Array.Copy(piece, 0, file, (long)startNum, (long)piece.Length);
+                    Array.Copy(piece, 0, file, startNum, piece.Length);
                 }
             }
 
@@ -1182,9 +1181,9 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
             while (bytesToWrite > BUFF_SIZE_bytes)
             {  
                 byte[] buff = new byte[BUFF_SIZE_bytes];
-                Array.Copy(fullBuffer, startNum, buff, 0, (long)BUFF_SIZE_bytes);
+                Array.Copy(fullBuffer, startNum, buff, 0, BUFF_SIZE_bytes);
 
-                WriteFlashBuffer(buff, (uint)(flashAddress + startNum));
+                WriteFlashBuffer(buff, flashAddress + startNum);
                 startNum = (uint)(startNum + BUFF_SIZE_bytes);
                 bytesToWrite = bytesToWrite - BUFF_SIZE_bytes;
             }
@@ -1192,9 +1191,9 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
             if (bytesToWrite > 0)
             {  
                 byte[] buff = new byte[bytesToWrite];
-                Array.Copy(fullBuffer, startNum, buff, 0, (long)bytesToWrite);
+                Array.Copy(fullBuffer, startNum, buff, 0, bytesToWrite);
 
-                WriteFlashBuffer(buff, (uint)(flashAddress + startNum));
+                WriteFlashBuffer(buff, flashAddress + startNum);
             }
         }
     

@@ -130,7 +130,7 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
         /// </summary>
         public static List<Transceiver> GetSupportedModelList()
         {
-            List<Transceiver> transceiverList = new List<Transceiver>();
+            List<Transceiver> transceiverList;
             GetSupportedModelList(out transceiverList);
             return transceiverList;
         }
