@@ -901,9 +901,9 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
                 HeaderInfo header = new HeaderInfo();
                 int index= 0;
 
-                UInt16 tempVal = (UInt16)((headerBuf[1]) | (headerBuf[0] << 8));
-                header.HardwareID = tempVal >> 5;                   
-                header.BoardRevision = tempVal & 0x1F;                
+                UInt16 idAndRevision = (UInt16)((headerBuf[1]) | (headerBuf[0] << 8));
+                header.HardwareID = idAndRevision >> 5;                   
+                header.BoardRevision = idAndRevision & 0x1F;                
                 index= index + mBoardHeaderFieldSize[0];
                 header.PartNumber = Encoding.ASCII.GetString(headerBuf, index, mBoardHeaderFieldSize[1]).Replace('\0'.ToString(), "");
                 index= index + mBoardHeaderFieldSize[1];
